@@ -6,6 +6,7 @@
  * means no records; the folder is made on the first write. An unknown ID throws OevException.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -151,7 +152,7 @@ namespace uarm.Stg
 			rec.RemoveAttributes();
 			rec.SetAttributeValue("RecID", attrs.RecID);
 			rec.SetAttributeValue("USERNAME", attrs.UserName);
-			foreach (var pair in attrs.values)
+			foreach (KeyValuePair<string, string> pair in attrs.values)
 				rec.SetAttributeValue(pair.Key, pair.Value);
 		}
 	}

@@ -20,11 +20,7 @@ namespace uarm.Usr
 		/// </summary>
 		public string this[string name]
 		{
-			get
-			{
-				string value;
-				return values.TryGetValue(name, out value) ? value : null;
-			}
+			get { return values.GetValueOrDefault(name); }
 			set
 			{
 				if (value == null)

@@ -14,11 +14,7 @@ namespace uarm.Stg
 		/// </summary>
 		public string this[string name]
 		{
-			get
-			{
-				string value;
-				return values.TryGetValue(name, out value) ? value : null;
-			}
+			get { return values.GetValueOrDefault(name); }
 			set { values[name] = value; }
 		}
 

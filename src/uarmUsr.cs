@@ -45,7 +45,7 @@ namespace uarm.Usr
 		/// <summary>
 		/// Опции данного пользователя
 		/// </summary>
-		public static UserOptions Options { get { return Current.Options; } }
+		public static UserOptions Options { get { return uiCurrent != null ? Current.Options : null; } }
 
 		/// <summary>
 		/// With bPermitEmpty true, an empty store is accepted and the integrity scan returns an

@@ -148,9 +148,9 @@ namespace uarm.Stg
 		/// </summary>
 		private static void fill(XElement rec, StorageAttributes attrs)
 		{
-			attrs.RecID = (int)rec.Attribute("RecID");
+			int id = (int)rec.Attribute("RecID");
 			rec.RemoveAttributes();
-			rec.SetAttributeValue("RecID", attrs.RecID);
+			rec.SetAttributeValue("RecID", id);
 			rec.SetAttributeValue("USERNAME", attrs.UserName);
 			foreach (KeyValuePair<string, string> pair in attrs.values)
 				rec.SetAttributeValue(pair.Key, pair.Value);

@@ -150,7 +150,7 @@ namespace uarm.Usr
 		/// CalcHash can still run. Any error is logged, and whatever records were read so far are
 		/// returned, possibly none.
 		/// </summary>
-		private static List<UserInfo> LoadXml1(string filename)
+		private static List<UserInfo> LoadStorageXml(string filename)
 		{
 			List<UserInfo> users = new List<UserInfo>();
 			try
@@ -445,14 +445,14 @@ namespace uarm.Usr
 			// UarmStg.Users.
 			string strfile = Path.Combine(UarmCfg.Directories.Common.UsrStg, "usr", "usr.rec");
 
-			List<UserInfo> ulr2 = LoadXml1(strfile);
+			List<UserInfo> records = LoadStorageXml(strfile);
 			// An empty list, from an empty, missing or unreadable file, counts as a broken store.
-			if (ulr2.Count == 0)
+			if (records.Count == 0)
 				return false;
 
 			// Every record is checked even after a mismatch, and any single mismatch makes the
 			// result false.
-			foreach (UserInfo ui in ulr2)
+			foreach (UserInfo ui in records)
 			{
 				byte[] hash = Convert.FromBase64String(ui.Hash);
 				byte[] hash_ = UserInfo.CalcHash(ui);

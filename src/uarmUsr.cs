@@ -169,8 +169,8 @@ namespace uarm.Usr
 								ui.UserName = freader.GetAttribute("NICKNAME") ?? "";
 								ui.FullName = freader.GetAttribute("FULLNAME") ?? "";
 								ui.Role = (UserRole)Convert.ToInt32(freader.GetAttribute("ROLE") ?? "0", 10);
-								ui.LastChange = DateTime.ParseExact(freader.GetAttribute("LASTCHANGE") ?? "00010101:000000", "yyyyMMdd:HHmmss", null);
-								ui.LastAccess = DateTime.ParseExact(freader.GetAttribute("LASTACCESS") ?? "00010101:000000", "yyyyMMdd:HHmmss", null);
+								ui.LastChange = DateTime.ParseExact(freader.GetAttribute("LASTCHANGE") ?? "00010101:000000", UserInfo.strTimeStampFormat, null);
+								ui.LastAccess = DateTime.ParseExact(freader.GetAttribute("LASTACCESS") ?? "00010101:000000", UserInfo.strTimeStampFormat, null);
 								ui.Modificator = freader.GetAttribute("USERNAME") ?? "";
 								ui.Hash = freader.GetAttribute("HASH") ?? "";
 								users.Add(ui);

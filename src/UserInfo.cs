@@ -151,9 +151,9 @@ namespace uarm.Usr
 			ui.Modificator = attrs.UserName;
 			byte[] hash = Convert.FromBase64String(attrs["HASH"]);
 
-			byte[] hash_ = CalcHash(ui);
+			byte[] calculatedHash = CalcHash(ui);
 
-			return Comparator.CompareHash(hash_, hash);
+			return Comparator.CompareHash(calculatedHash, hash);
 		}
 
 		public string UserName { get; set; }

@@ -225,8 +225,8 @@ namespace uarm.Usr
 
 			// The duplicate test ignores case, so adding OPERATOR1 when operator1 exists returns 2
 			// and writes nothing.
-			UserInfo ui_ = SelectUser(ui.UserName);
-			if (ui_ == null)
+			UserInfo uiStored = SelectUser(ui.UserName);
+			if (uiStored == null)
 			{
 				StorageAttributes attrs = UarmStg.Users.CreateAttributes();
 				// LastChange and Modificator are set before Save computes the hash; LastAccess
@@ -278,20 +278,20 @@ namespace uarm.Usr
 
 			// Loaded without options because only attributes are rewritten below; the options
 			// bytes from Save are discarded, and the stored options stay unchanged.
-			UserInfo ui_ = SelectUser(ui.UserName, false);	// определяем, какую запись обновлять
-			if (ui_ != null)
+			UserInfo uiStored = SelectUser(ui.UserName, false);	// определяем, какую запись обновлять
+			if (uiStored != null)
 			{
 				// Only full name and role come from the caller; user name and last access stay as
 				// stored.
-				ui_.FullName = ui.FullName;
-				ui_.Role = ui.Role;
-				ui_.LastChange = DateTime.Now;
-				ui_.Modificator = UserName;
+				uiStored.FullName = ui.FullName;
+				uiStored.Role = ui.Role;
+				uiStored.LastChange = DateTime.Now;
+				uiStored.Modificator = UserName;
 
 				StorageAttributes attrs = UarmStg.Users.CreateAttributes();
 				byte[] options = null;
-				ui_.Save(ref attrs, out options);
-				UarmStg.Users.updateAttributes(ui_.RecordID.ToString(), attrs);
+				uiStored.Save(ref attrs, out options);
+				UarmStg.Users.updateAttributes(uiStored.RecordID.ToString(), attrs);
 			}
 			return true;
 		}
@@ -455,8 +455,8 @@ namespace uarm.Usr
 			foreach (UserInfo ui in records)
 			{
 				byte[] hash = Convert.FromBase64String(ui.Hash);
-				byte[] hash_ = UserInfo.CalcHash(ui);
-				if (!Comparator.CompareHash(hash_, hash))
+				byte[] calculatedHash = UserInfo.CalcHash(ui);
+				if (!Comparator.CompareHash(calculatedHash, hash))
 					isIntegrity = false;
 			}
 

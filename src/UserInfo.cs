@@ -130,10 +130,7 @@ namespace uarm.Usr
 			}
 			// Disposing the writer flushed the text and closed the stream, which ToArray still
 			// allows.
-			byte[] strValue_ = bufMem.ToArray();
-			byte[] hash = HashProxy.HashMem(strValue_);
-
-			return hash;
+			return HashProxy.HashMem(bufMem.ToArray());
 		}
 
 		/// <summary>
